@@ -18,7 +18,7 @@ namespace UnlockedToolkitSetup.Tests
             Dir = Path.Combine(Path.GetTempPath(), "wut-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir);
-            AppDomain.CurrentDomain.ProcessExit += delegate { Directory.Delete(Dir, true); };
+            AppDomain.CurrentDomain.DomainUnload += delegate { Directory.Delete(Dir, true); };
         }
     }
 }
