@@ -41,8 +41,7 @@ namespace UnlockedToolkitSetup
                 };
                 Ui.LoadTheme(app);
                 var vm = new SetupVm(Manifest.Load(), mode == "--uninstall");
-                var win = Ui.BuildWindow(vm) as Window;
-                app.Run(win);
+                app.Run(Ui.BuildWindow(vm));
                 return 0;
             }
             catch (Exception ex)
